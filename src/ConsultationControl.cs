@@ -48,10 +48,10 @@ namespace VelraRo
             InitializeComponent();
 
             var feeSetting = DbHelper.GetFeeSettings();
-            canCollectFeeAtDoctorDesk = feeSetting.Mode == "DoctorDesk" &&
+            canCollectFeeAtDoctorDesk = feeSetting.FeeMode == "DoctorDesk" &&
                 (UserSession.Role.Equals("Doctor", StringComparison.OrdinalIgnoreCase) ||
                  UserSession.Role.Equals("Admin", StringComparison.OrdinalIgnoreCase));
-            numFee.Value = Math.Clamp(feeSetting.Amount, numFee.Minimum, numFee.Maximum);
+            numFee.Value = Math.Min(Math.Max(feeSetting.Amount, numFee.Minimum), numFee.Maximum);
             numFee.Visible = canCollectFeeAtDoctorDesk;
             lblFee.Visible = canCollectFeeAtDoctorDesk;
 
@@ -215,7 +215,6 @@ namespace VelraRo
             txtAdvice.Multiline = true;
             txtAdvice.Height = 45;
             txtAdvice.Dock = DockStyle.Top;
-            txtAdvice.PlaceholderText = "Dietary / general advice";
 
             var footerOptions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 42, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(0, 5, 0, 0) };
             dtpFollowUp.Name = "dtpFollowUp";
@@ -736,7 +735,7 @@ namespace VelraRo
         {
             var lines = new List<string>();
             string current = string.Empty;
-            foreach (var word in text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var word in text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string candidate = string.IsNullOrEmpty(current) ? word : current + " " + word;
                 if (graphics.MeasureString(candidate, font).Width <= width || string.IsNullOrEmpty(current))
@@ -797,7 +796,7 @@ namespace VelraRo
 
                         if (!string.IsNullOrWhiteSpace(options))
                         {
-                            combo.Items.AddRange(options.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                            combo.Items.AddRange(options.Split(',').Select(option => option.Trim()).Where(option => option.Length > 0).ToArray());
                         }
                         if (combo.Items.Count > 0) combo.SelectedIndex = 0;
                         input = combo;
@@ -1113,7 +1112,7 @@ namespace VelraRo
             dgvPrescription.Rows.Clear();
             dtpFollowUp.Checked = false;
             var feeSetting = DbHelper.GetFeeSettings();
-            numFee.Value = Math.Clamp(feeSetting.Amount, numFee.Minimum, numFee.Maximum);
+            numFee.Value = Math.Min(Math.Max(feeSetting.Amount, numFee.Minimum), numFee.Maximum);
             BuildDynamicSpecialtyFields(UserSession.ActiveSpecialty);
         }
     }

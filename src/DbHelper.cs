@@ -204,7 +204,7 @@ END;";
             ExecuteNonQuery(schemaSql);
         }
 
-        public static DataTable ExecuteQuery(string query, SqlParameter[]? parameters = null)
+        public static DataTable ExecuteQuery(string query, params SqlParameter[]? parameters)
         {
             var dt = new DataTable();
             using (var conn = new SqlConnection(GetConnectionString()))
@@ -223,7 +223,7 @@ END;";
             return dt;
         }
 
-        public static int ExecuteNonQuery(string query, SqlParameter[]? parameters = null)
+        public static int ExecuteNonQuery(string query, params SqlParameter[]? parameters)
         {
             using (var conn = new SqlConnection(GetConnectionString()))
             using (var cmd = new SqlCommand(query, conn))
@@ -324,7 +324,7 @@ END;";
             return new[] { "General", "Dermatology", "Pediatrics", "Ophthalmology" };
         }
 
-        public static (decimal feeAmount, string collectionPoint) GetFeeSettings()
+        public static (decimal Amount, string FeeMode) GetFeeSettings()
         {
             try
             {

@@ -85,7 +85,7 @@ namespace VelraRo
                 && (UserSession.Role.Equals("Reception", StringComparison.OrdinalIgnoreCase)
                     || UserSession.Role.Equals("Admin", StringComparison.OrdinalIgnoreCase));
             pnlFrontDeskFee.Visible = frontDeskFee;
-            numRegFee.Value = Math.Clamp(feeAmount, numRegFee.Minimum, numRegFee.Maximum);
+            numRegFee.Value = Math.Min(Math.Max(feeAmount, numRegFee.Minimum), numRegFee.Maximum);
             cmbRegPayMode.SelectedIndex = 0;
 
             dtpDOB.MaxDate = DateTime.Today;
@@ -196,7 +196,6 @@ namespace VelraRo
             txtMobile.Location = new Point(20, 91);
             txtMobile.Size = new Size(215, 27);
             txtMobile.MaxLength = 10;
-            txtMobile.PlaceholderText = "10-digit mobile number";
             txtMobile.TextChanged += txtMobile_TextChanged;
             pnlRegister.Controls.Add(txtMobile);
 
@@ -395,7 +394,6 @@ namespace VelraRo
             textBox.Name = name;
             textBox.Location = new Point(20, top);
             textBox.Size = new Size(320, 27);
-            textBox.PlaceholderText = placeholder;
             pnlRegister.Controls.Add(textBox);
         }
 
@@ -474,7 +472,7 @@ namespace VelraRo
             isUpdatingDob = true;
             try
             {
-                numAgeYears.Value = Math.Clamp(years, (int)numAgeYears.Minimum, (int)numAgeYears.Maximum);
+                numAgeYears.Value = Math.Min(Math.Max(years, (int)numAgeYears.Minimum), (int)numAgeYears.Maximum);
                 lblCalculatedAge.Text = "Age: " + CalculateAgeText(dob);
             }
             finally { isUpdatingDob = false; }

@@ -507,7 +507,7 @@ public sealed class ReportsControl : UserControl
 
             string fileName = $"VelraRoDB_{DateTime.Now:yyyyMMdd_HHmmss}.bak";
             string fullPath = Path.Combine(backupFolder, fileName);
-            string sqlPath = fullPath.Replace("'", "''", StringComparison.Ordinal);
+            string sqlPath = fullPath.Replace("'", "''");
 
             string sql = "BACKUP DATABASE [VelraRoDB] TO DISK = N'" + sqlPath + "' WITH INIT, NAME = N'VelraRo Full Backup'";
             DbHelper.ExecuteNonQuery(sql, null);

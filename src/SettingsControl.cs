@@ -172,10 +172,10 @@ public sealed class SettingsControl : UserControl
             if (table.Rows.Count == 0) return;
 
             var row = table.Rows[0];
-            numTopMM.Value = Math.Clamp(Convert.ToDecimal(row["MarginTopMM"]), numTopMM.Minimum, numTopMM.Maximum);
-            numLeftMM.Value = Math.Clamp(Convert.ToDecimal(row["MarginLeftMM"]), numLeftMM.Minimum, numLeftMM.Maximum);
-            numRightMM.Value = Math.Clamp(Convert.ToDecimal(row["MarginRightMM"]), numRightMM.Minimum, numRightMM.Maximum);
-            numBottomMM.Value = Math.Clamp(Convert.ToDecimal(row["MarginBottomMM"]), numBottomMM.Minimum, numBottomMM.Maximum);
+            numTopMM.Value = Math.Min(Math.Max(Convert.ToDecimal(row["MarginTopMM"]), numTopMM.Minimum), numTopMM.Maximum);
+            numLeftMM.Value = Math.Min(Math.Max(Convert.ToDecimal(row["MarginLeftMM"]), numLeftMM.Minimum), numLeftMM.Maximum);
+            numRightMM.Value = Math.Min(Math.Max(Convert.ToDecimal(row["MarginRightMM"]), numRightMM.Minimum), numRightMM.Maximum);
+            numBottomMM.Value = Math.Min(Math.Max(Convert.ToDecimal(row["MarginBottomMM"]), numBottomMM.Minimum), numBottomMM.Maximum);
 
             var savedPaper = row["PaperSize"]?.ToString() ?? "A4";
             var paperIndex = cmbPaperSize.Items.IndexOf(savedPaper);
@@ -189,7 +189,7 @@ public sealed class SettingsControl : UserControl
     }
 
     private static decimal PrintUnitsToMillimeters(int printUnits) =>
-        Math.Clamp((decimal)Math.Round(printUnits * 25.4 / 100d), 0, 100);
+        Math.Min(Math.Max((decimal)Math.Round(printUnits * 25.4 / 100d), 0), 100);
 
     private void btnSaveMargins_Click(object? sender, EventArgs e)
     {

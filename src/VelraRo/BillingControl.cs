@@ -188,7 +188,7 @@ public sealed class BillingControl : UserControl
         string status = row.Cells["Status"].Value?.ToString() ?? "Pending";
 
         lblSelectedPatient.Text = $"{selectedPatientName} ({selectedUhid}) — [{status}]";
-        numAmount.Value = Math.Clamp(selectedAmount, numAmount.Minimum, numAmount.Maximum);
+        numAmount.Value = Math.Min(Math.Max(selectedAmount, numAmount.Minimum), numAmount.Maximum);
 
         string mode = row.Cells["Mode"].Value?.ToString() ?? "Cash";
         cmbPaymentMode.SelectedItem = cmbPaymentMode.Items.Contains(mode) ? mode : "Cash";

@@ -98,7 +98,8 @@ public static class IconGenerator
                 fs.Flush(true);
             }
 
-            File.Move(tempPath, destination, overwrite: true);
+            if (File.Exists(destination)) File.Replace(tempPath, destination, null);
+            else File.Move(tempPath, destination);
         }
         catch
         {

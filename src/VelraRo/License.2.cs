@@ -35,6 +35,37 @@ namespace VelraRo
             StringBuilder fileSystemNameBuffer, 
             uint fileSystemNameSize);
 
+        /// <summary>
+        /// This PC's ID for licences and LAN seats: the system drive's volume serial number, the processor ID and the
+        /// machine name, hashed with SHA-256 into 16 upper-case hex digits in groups of four. A source this PC cannot
+        /// give (no WMI or kernel32, as under Mono) counts as empty, so the ID stays the same from one run to the next.
+        /// </summary>
+        public static string GetMachineId()
+        {
+            string volumeSerial = string.Empty;
+            try
+            {
+                string root = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? string.Empty;
+                if (GetVolumeInformation(root, new StringBuilder(261), 261, out uint serial, out _, out _, new StringBuilder(261), 261))
+                    volumeSerial = serial.ToString("X8");
+            }
+            catch (Exception) { /* no volume serial on this PC */ }
+
+            string processorId = string.Empty;
+            try
+            {
+                using var searcher = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor");
+                foreach (ManagementBaseObject processor in searcher.Get())
+                    processorId += processor["ProcessorId"]?.ToString();
+            }
+            catch (Exception) { /* no WMI on this PC */ }
+
+            using var sha = SHA256.Create();
+            byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes($"{volumeSerial}|{processorId}|{Environment.MachineName}"));
+            string hex = BitConverter.ToString(hash, 0, 8).Replace("-", string.Empty);
+            return string.Join("-", Enumerable.Range(0, 4).Select(i => hex.Substring(i * 4, 4)));
+        }
+
         public static LicenseStatusResult CheckStatus()
         {
             try
@@ -89,7 +120,8 @@ namespace VelraRo
             Directory.CreateDirectory(AppDataFolder);
             string tempPath = LicenseFilePath + ".tmp";
             File.Copy(sourceLicensePath, tempPath, true);
-            File.Move(tempPath, LicenseFilePath, true);
+            if (File.Exists(LicenseFilePath)) File.Replace(tempPath, LicenseFilePath, null);
+            else File.Move(tempPath, LicenseFilePath);
             return result;
         }
 
@@ -97,7 +129,7 @@ namespace VelraRo
         {
             try
             {
-                if (RsaPublicKeyXml.Contains("REPLACE_WITH_YOUR", StringComparison.Ordinal))
+                if (RsaPublicKeyXml.IndexOf("REPLACE_WITH_YOUR", StringComparison.Ordinal) >= 0)
                     return InvalidLicense("Developer Notice: Paste your generated public_key.xml into LicenseManager.RsaPublicKeyXml before activating.");
                 if (string.IsNullOrWhiteSpace(RsaPublicKeyXml))
                     return InvalidLicense("License verification key is not configured. Contact the software provider.");
@@ -318,7 +350,8 @@ IF COL_LENGTH(N'dbo.ClinicSettings', N'InstallAnchor') IS NULL
                 DataProtectionScope.LocalMachine));
             string temp = TrialMarkerPath + ".tmp";
             File.WriteAllText(temp, protectedPayload, Encoding.UTF8);
-            File.Move(temp, TrialMarkerPath, true);
+            if (File.Exists(TrialMarkerPath)) File.Replace(temp, TrialMarkerPath, null);
+            else File.Move(temp, TrialMarkerPath);
 
             using RegistryKey key = Registry.CurrentUser.CreateSubKey(RegistryPath, true)
                 ?? throw new InvalidOperationException("Could not create the trial registry key.");

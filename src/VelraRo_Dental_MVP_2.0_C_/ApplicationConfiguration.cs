@@ -8,7 +8,7 @@ namespace VelraRo
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
+            // .NET Framework 4.8 takes the system-aware DPI mode from App.config (DpiAwareness).
         }
     }
 }

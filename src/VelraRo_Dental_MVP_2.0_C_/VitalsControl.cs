@@ -36,7 +36,7 @@ namespace VelraRo
             var (fee, feeModel) = DbHelper.GetFeeSettings();
             bool vitalsFeeAllowed = feeModel == "VitalsDesk" && (UserSession.Role.Equals("Nurse", StringComparison.OrdinalIgnoreCase) || UserSession.Role.Equals("Admin", StringComparison.OrdinalIgnoreCase));
             pnlVitalsFee.Visible = vitalsFeeAllowed;
-            numVitalsFee.Value = Math.Clamp(fee, numVitalsFee.Minimum, numVitalsFee.Maximum);
+            numVitalsFee.Value = Math.Min(Math.Max(fee, numVitalsFee.Minimum), numVitalsFee.Maximum);
             cmbVitalsPayMode.SelectedIndex = 0;
             BuildDynamicFields(UserSession.ActiveSpecialty);
             ApplyVitalsTabOrder();
@@ -205,7 +205,7 @@ namespace VelraRo
                         };
                         if (!string.IsNullOrWhiteSpace(options))
                         {
-                            combo.Items.AddRange(options.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                            combo.Items.AddRange(options.Split(',').Select(option => option.Trim()).Where(option => option.Length > 0).ToArray());
                         }
                         if (combo.Items.Count > 0)
                         {

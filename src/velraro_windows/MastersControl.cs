@@ -198,7 +198,7 @@ namespace VelraRo
             try
             {
                 var (fee, collector) = DbHelper.GetFeeSettings();
-                numDefaultFee.Value = Math.Clamp(fee, numDefaultFee.Minimum, numDefaultFee.Maximum);
+                numDefaultFee.Value = Math.Min(Math.Max(fee, numDefaultFee.Minimum), numDefaultFee.Maximum);
                 cmbFeeCollector.SelectedIndex = collector switch
                 {
                     "FrontDesk" => 0,
@@ -363,7 +363,7 @@ namespace VelraRo
             panel.Controls.AddRange(new Control[] { cmbFieldSpecialty, delSpecialtyBtn });
             y += 32;
 
-            txtNewSpecialty = new TextBox { Name = "txtNewSpecialty", Location = new System.Drawing.Point(0, y), Width = 225, PlaceholderText = "New specialty (e.g., ENT)" };
+            txtNewSpecialty = new TextBox { Name = "txtNewSpecialty", Location = new System.Drawing.Point(0, y), Width = 225 };
             var addSpecialtyBtn = CreateActionButton("+ Add", Color.FromArgb(15, 23, 42), new System.Drawing.Point(232, y - 1), 78);
             addSpecialtyBtn.Height = 26; addSpecialtyBtn.Font = new Font("Segoe UI", 8.5F, FontStyle.Bold);
             addSpecialtyBtn.Click += BtnAddSpecialty_Click;
