@@ -170,11 +170,13 @@ namespace Microsoft.Data.SqlClient
         /// <summary>The text of a string literal, or the bare object name in 'dbo.Name', [Name] or Name.</summary>
         public static string NameOf(Token token)
         {
-            string value = token.Kind == TokenKind.Text ? token.Value.Substring(1, token.Value.Length - 2).Replace("''", "'") : token.Value;
-            if (token.Kind != TokenKind.Text || value.IndexOf('.') >= 0)
-                value = value.Substring(value.LastIndexOf('.') + 1).Trim('[', ']', '"');
-            return value;
+            string value = Unquote(token);
+            return value.Substring(value.LastIndexOf('.') + 1).Trim('[', ']', '"');
         }
+
+        /// <summary>The text of a string literal.</summary>
+        public static string Unquote(Token token) =>
+            token.Kind == TokenKind.Text ? token.Value.Substring(1, token.Value.Length - 2).Replace("''", "'") : token.Value;
 
         private static string Quote(string text) => "'" + text.Replace("'", "''") + "'";
 

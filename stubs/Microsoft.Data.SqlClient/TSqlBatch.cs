@@ -179,7 +179,7 @@ namespace Microsoft.Data.SqlClient
             else if (first.Is("THROW"))
             {
                 List<List<Token>> args = TSql.Split(statement.Skip(1).ToList(), ",");
-                throw new SqlException(TSql.NameOf(args[1][0]), int.Parse(args[0][0].Value));
+                throw new SqlException(TSql.Unquote(args[1][0]), int.Parse(args[0][0].Value));
             }
             else if (first.Is("CREATE") && statement.Count == 3 && statement[1].Is("DATABASE"))
             {
@@ -190,7 +190,7 @@ namespace Microsoft.Data.SqlClient
             }
             else if (first.Is("BACKUP"))
             {
-                Backup(TSql.NameOf(statement[2]), TSql.NameOf(statement[statement.FindIndex(t => t.Is("DISK")) + 2]));
+                Backup(TSql.NameOf(statement[2]), TSql.Unquote(statement[statement.FindIndex(t => t.Is("DISK")) + 2]));
             }
             else
             {

@@ -17,6 +17,7 @@ public abstract class ClinicTest : IDisposable
     {
         Environment.SetEnvironmentVariable(SqlConnection.DataFolderVariable, dataFolder);
         DbHelper.EnsureDatabaseSchema();
+        UserSession.ActiveSpecialty = "General"; // as MainForm loads it from the new clinic's profile
     }
 
     public virtual void Dispose()
@@ -24,6 +25,7 @@ public abstract class ClinicTest : IDisposable
         foreach (Form host in hosts)
             host.Dispose();
         Application.DoEvents();
+        Directory.Delete(dataFolder, recursive: true);
     }
 
     /// <summary>Adds a staff account as Masters stores it, then signs it in through the login window.</summary>
@@ -61,8 +63,58 @@ public abstract class ClinicTest : IDisposable
         return page;
     }
 
+    /// <summary>Closes a page's window, as leaving the page does.</summary>
+    protected static void Close(Control page)
+    {
+        page.FindForm()?.Dispose();
+        Application.DoEvents();
+    }
+
     protected static T Find<T>(Control root, string name) where T : Control =>
         root.Controls.Find(name, true).OfType<T>().Single();
+
+    /// <summary>A control the page keeps in a field but gives no Name.</summary>
+    protected static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    protected static Button ButtonWithText(Control root, string text) =>
+        All(root).OfType<Button>().Single(b => b.Text == text);
+
+    private static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    /// <summary>Registers a new patient at the front desk; returns the messages it showed.</summary>
+    protected List<string> RegisterPatient(string name, string mobile)
+    {
+        var reception = Show(new ReceptionControl());
+        Find<TextBox>(reception, "txtMobile").Text = mobile;
+        Find<TextBox>(reception, "txtFullName").Text = name;
+        List<string> messages = Dialogs.During(() => Find<Button>(reception, "btnGenerateToken").PerformClick());
+        Close(reception);
+        return messages;
+    }
+
+    /// <summary>The doctor completes the first patient in the consultation queue.</summary>
+    protected List<string> CompleteConsultation(string diagnosis = "Viral fever")
+    {
+        var consultation = Show(new ConsultationControl());
+        Find<TextBox>(consultation, "txtDiagnosis").Text = diagnosis;
+        Find<CheckBox>(consultation, "chkPrintRxOnSave").Checked = false;
+        List<string> messages = Dialogs.During(() => Find<Button>(consultation, "btnSaveVisit").PerformClick());
+        Close(consultation);
+        return messages;
+    }
+
+    protected static void SetFeeDesk(string collectionPoint) =>
+        DbHelper.ExecuteNonQuery("UPDATE ClinicSettings SET FeeCollectionPoint = @p", Text("@p", collectionPoint));
+
+    protected static void AddField(string specialty, string label, string key, string inputType, string? options = null) =>
+        DbHelper.ExecuteNonQuery(
+            "INSERT INTO SpecialtyFields (SpecialtyType, SectionName, FieldLabel, FieldKey, InputType, DropdownOptions) VALUES (@s, 'Vitals', @l, @k, @t, @o)",
+            Text("@s", specialty), Text("@l", label), Text("@k", key), Text("@t", inputType),
+            new SqlParameter("@o", SqlDbType.NVarChar, -1) { Value = (object?)options ?? DBNull.Value });
+
+    protected static string Today(string format) => DateTime.Now.ToString(format);
 
     protected static DataTable Query(string sql, params SqlParameter[] parameters) => DbHelper.ExecuteQuery(sql, parameters);
 
