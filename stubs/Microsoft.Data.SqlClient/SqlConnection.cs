@@ -12,7 +12,7 @@ namespace Microsoft.Data.SqlClient
 {
     public sealed class SqlConnection : IDisposable
     {
-        public const string DataFolderVariable = "VELRARO_SQLSERVER_DATA";
+        private const string DataFolderVariable = "VELRARO_SQLSERVER_DATA";
         private const string MasterDatabase = "master";
         private readonly SqlConnectionStringBuilder settings;
 

@@ -15,7 +15,7 @@ public abstract class ClinicTest : IDisposable
 
     protected ClinicTest()
     {
-        Environment.SetEnvironmentVariable(SqlConnection.DataFolderVariable, dataFolder);
+        Environment.SetEnvironmentVariable("VELRARO_SQLSERVER_DATA", dataFolder); // the stand-in server's folder
         DbHelper.EnsureDatabaseSchema();
         UserSession.ActiveSpecialty = "General"; // as MainForm loads it from the new clinic's profile
     }
