@@ -22,5 +22,10 @@ public sealed class DashboardTests : ClinicTest
         Assert.Equal(new[] { "2 Ravi Kumar Waiting Pending", "1 Asha Kumar Completed Pending" },
             flow.Rows.Cast<DataRow>().Select(r => $"{r["Token"]} {r["Patient Name"]} {r["OPD Stage"]} {r["Fee Status"]}"));
         Assert.Matches(@"^\d\d:\d\d [AP]M$", flow.Rows[0]["Check-In"].ToString());
+
+        using var main = new MainForm();
+        main.Show();
+        ButtonWithText(main, "+ Register New Patient (Front Desk)").PerformClick();
+        Assert.IsType<ReceptionControl>(Find<Control>(main, "pnlContent").Controls[0]);
     }
 }

@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace VelraRo.Tests;
 
 public sealed class LoginTests : ClinicTest
@@ -35,6 +37,18 @@ public sealed class LoginTests : ClinicTest
         Assert.Contains("Invalid username or password", Assert.Single(Login("nobody", "pw")));
         Assert.Equal("Enter your username and password.", Assert.Single(Login("rao", "")));
         Assert.Equal("Doctor", UserSession.Role);
+
+        var users = Find<DataGridView>(masters, "dgvUsers");
+        DataGridViewRow nina = users.Rows.Cast<DataGridViewRow>().Single(r => r.Cells["Username"].Value.Equals("nina"));
+        users.CurrentCell = nina.Cells["Username"];
+        typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(users, new object[] { new DataGridViewCellEventArgs(users.CurrentCell.ColumnIndex, nina.Index) });
+        Field<TextBox>(masters, "txtStaffPassword").Text = "new-pass";
+        Field<CheckBox>(masters, "chkStaffActive").Checked = true;
+        Dialogs.During(() => ButtonWithText(masters, "Save / Update User").PerformClick());
+        Assert.NotEmpty(Login("nina", "pw-nina"));
+        Assert.Empty(Login("nina", "new-pass"));
+        Assert.Equal(("Old Nurse", "Nurse"), (UserSession.FullName, UserSession.Role));
     }
 
     private static void AddStaff(MastersControl masters, string fullName, string username, string role, bool active)
