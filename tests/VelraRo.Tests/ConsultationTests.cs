@@ -64,7 +64,7 @@ public sealed class ConsultationTests : ClinicTest
         past.SelectedIndex = 0;
         string summary = Dialogs.During(() => typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(past, new object[] { EventArgs.Empty })).Single();
         Assert.Contains("Diagnosis: Seasonal flu", summary);
-        Assert.Contains("Prescribed Medicines:\r\nNone", summary.Replace("\r\n", "\n").Replace("\n", "\r\n"));
+        Assert.Contains("Prescribed Medicines:" + Environment.NewLine + "None", summary);
 
         var rx = Find<DataGridView>(consultation, "dgvPrescription");
         for (int i = 1; i <= 45; i++)
