@@ -734,21 +734,24 @@ namespace VelraRo
         private static List<string> WrapPrintText(Graphics graphics, string text, Font font, int width)
         {
             var lines = new List<string>();
-            string current = string.Empty;
-            foreach (var word in text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var paragraph in text.Replace("\r\n", "\n").Split('\n'))
             {
-                string candidate = string.IsNullOrEmpty(current) ? word : current + " " + word;
-                if (graphics.MeasureString(candidate, font).Width <= width || string.IsNullOrEmpty(current))
+                string current = string.Empty;
+                foreach (var word in paragraph.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    current = candidate;
+                    string candidate = string.IsNullOrEmpty(current) ? word : current + " " + word;
+                    if (graphics.MeasureString(candidate, font).Width <= width || string.IsNullOrEmpty(current))
+                    {
+                        current = candidate;
+                    }
+                    else
+                    {
+                        lines.Add(current);
+                        current = word;
+                    }
                 }
-                else
-                {
-                    lines.Add(current);
-                    current = word;
-                }
+                if (!string.IsNullOrEmpty(current)) lines.Add(current);
             }
-            if (!string.IsNullOrEmpty(current)) lines.Add(current);
             return lines.Count == 0 ? new List<string> { string.Empty } : lines;
         }
 

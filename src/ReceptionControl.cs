@@ -714,7 +714,10 @@ namespace VelraRo
                 }
                 table.Columns.Remove("DOB");
 
+                object? selectedToken = dgvQueue.CurrentRow?.Cells["Token"].Value;
                 dgvQueue.DataSource = table;
+                DataGridViewRow? selectedRow = dgvQueue.Rows.Cast<DataGridViewRow>().FirstOrDefault(gridRow => Equals(gridRow.Cells["Token"].Value, selectedToken));
+                if (selectedRow != null) dgvQueue.CurrentCell = selectedRow.Cells["Token"];
                 lblQueueStatus.Text = $"Last updated {DateTime.Now:t}  |  Auto-refresh every 3 seconds";
                 lblQueueStatus.ForeColor = Color.FromArgb(71, 85, 105);
             }

@@ -293,7 +293,7 @@ public sealed class BillingControl : UserControl
                 // Header with clinic profile
                 g.DrawString(profile.Item1, titleFont, Brushes.Black, left, top); top += 24;
                 string clinicLine = string.Join("  |  ", new[] { profile.Item5, string.IsNullOrWhiteSpace(profile.Item4) ? string.Empty : "Ph: " + profile.Item4 }.Where(value => !string.IsNullOrWhiteSpace(value)));
-                if (!string.IsNullOrWhiteSpace(clinicLine)) { g.DrawString(clinicLine, addressFont, Brushes.DimGray, left, top); top += 18; }
+                if (!string.IsNullOrWhiteSpace(clinicLine)) { g.DrawString(clinicLine, addressFont, Brushes.DimGray, left, top); top += 18 * clinicLine.Split('\n').Length; }
                 g.DrawLine(Pens.Black, left, top + 4, right, top + 4); top += 12;
 
                 g.DrawString("OPD CONSULTATION RECEIPT", subFont, Brushes.Black, left, top);

@@ -35,7 +35,8 @@ public sealed class ConsultationTests : ClinicTest
         var rx = Find<DataGridView>(consultation, "dgvPrescription");
         Assert.Equal("Tab. Dolo 650 | 1-0-1 | After Food | 5 Days", string.Join(" | ", Enumerable.Range(0, 4).Select(c => rx.Rows[0].Cells[c].Value)));
         Find<TextBox>(consultation, "txtDiagnosis").Text = "Migraine";
-        Assert.Equal(new[] { "Consultation saved and patient marked completed.", "Preview: 1 page(s)" },
+        Find<TextBox>(consultation, "txtAdvice").Text = string.Join(Environment.NewLine, Enumerable.Range(1, 60).Select(i => $"Advice {i}")); // one printed line each
+        Assert.Equal(new[] { "Consultation saved and patient marked completed.", "Preview: 2 page(s)" },
             Dialogs.During(() => Find<Button>(consultation, "btnSaveVisit").PerformClick()));
 
         DataRow visit = Query("SELECT Diagnosis, ChiefComplaints, ClinicalDataJson, PrescriptionJson, ConsultationFee, PaymentStatus FROM Visits").Rows[0];

@@ -52,6 +52,13 @@ public sealed class ReceptionTests : ClinicTest
         var grid = Find<DataGridView>(reception, "dgvQueue");
         grid.CurrentCell = grid.Rows[0].Cells[0];
         Assert.Equal("Preview: 1 page(s)", Dialogs.During(() => Find<Button>(reception, "btnPrintSlip").PerformClick()).Single());
+
+        RegisterPatient("Asha Rao", "9111111112");
+        Find<Button>(reception, "btnRefreshQueue").PerformClick();
+        grid.CurrentCell = grid.Rows[1].Cells[0];
+        Find<Button>(reception, "btnRefreshQueue").PerformClick(); // as the 3-second live sync does
+        Dialogs.During(() => Find<Button>(reception, "btnPrintSlip").PerformClick());
+        Assert.Equal("ASHA RAO", Field<string>(reception, "printName"));
     }
 
     [Fact]
