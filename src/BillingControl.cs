@@ -182,7 +182,7 @@ public sealed class BillingControl : UserControl
         selectedDiagnosis = row.Cells["Diagnosis"].Value?.ToString() ?? "-";
         selectedAmount = Convert.ToDecimal(row.Cells["Fee"].Value ?? 0m);
         if (selectedAmount == 0m)
-            selectedAmount = DbHelper.GetFeeSettings().Item1;
+            selectedAmount = DbHelper.GetFeeSettings().Amount;
         selectedReceiptNo = row.Cells["Receipt No"].Value?.ToString() ?? "-";
 
         string status = row.Cells["Status"].Value?.ToString() ?? "Pending";
@@ -274,15 +274,15 @@ public sealed class BillingControl : UserControl
             using PrintDocument pd = new PrintDocument();
 
             foreach (PaperSize size in pd.PrinterSettings.PaperSizes)
-                if (size.PaperName.Contains(margins.Item5, StringComparison.OrdinalIgnoreCase)) { pd.DefaultPageSettings.PaperSize = size; break; }
+                if (size.PaperName.Contains(margins.paper, StringComparison.OrdinalIgnoreCase)) { pd.DefaultPageSettings.PaperSize = size; break; }
 
             pd.PrintPage += (_, args) =>
             {
                 Graphics g = args.Graphics!;
                 var profile = DbHelper.GetClinicProfile();
-                int left = margins.Item2;
-                int top = margins.Item1;
-                int right = args.PageBounds.Width - margins.Item3;
+                int left = margins.left;
+                int top = margins.top;
+                int right = args.PageBounds.Width - margins.right;
 
                 using var titleFont = new Font("Segoe UI", 14, FontStyle.Bold);
                 using var addressFont = new Font("Segoe UI", 9, FontStyle.Regular);
@@ -291,8 +291,8 @@ public sealed class BillingControl : UserControl
                 using var regFont = new Font("Segoe UI", 10, FontStyle.Regular);
 
                 // Header with clinic profile
-                g.DrawString(profile.Item1, titleFont, Brushes.Black, left, top); top += 24;
-                string clinicLine = string.Join("  |  ", new[] { profile.Item5, string.IsNullOrWhiteSpace(profile.Item4) ? string.Empty : "Ph: " + profile.Item4 }.Where(value => !string.IsNullOrWhiteSpace(value)));
+                g.DrawString(profile.clinicName, titleFont, Brushes.Black, left, top); top += 24;
+                string clinicLine = string.Join("  |  ", new[] { profile.address, string.IsNullOrWhiteSpace(profile.phone) ? string.Empty : "Ph: " + profile.phone }.Where(value => !string.IsNullOrWhiteSpace(value)));
                 if (!string.IsNullOrWhiteSpace(clinicLine)) { g.DrawString(clinicLine, addressFont, Brushes.DimGray, left, top); top += 18 * clinicLine.Split('\n').Length; }
                 g.DrawLine(Pens.Black, left, top + 4, right, top + 4); top += 12;
 
@@ -325,10 +325,10 @@ public sealed class BillingControl : UserControl
                 int signY = top + 65;
                 int signX = right - 210;
                 g.DrawLine(Pens.Gray, signX, signY, right, signY);
-                g.DrawString(profile.Item2, boldFont, Brushes.Black, signX, signY + 5);
-                if (!string.IsNullOrWhiteSpace(profile.Item3))
-                    g.DrawString(profile.Item3, addressFont, Brushes.DimGray, signX, signY + 23);
-                DbHelper.DrawPrintFooter(g, left, right, args.PageBounds.Height, margins.Item4);
+                g.DrawString(profile.doctorName, boldFont, Brushes.Black, signX, signY + 5);
+                if (!string.IsNullOrWhiteSpace(profile.qualifications))
+                    g.DrawString(profile.qualifications, addressFont, Brushes.DimGray, signX, signY + 23);
+                DbHelper.DrawPrintFooter(g, left, right, args.PageBounds.Height, margins.bottom);
                 args.HasMorePages = false;
             };
 

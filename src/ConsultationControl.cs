@@ -380,7 +380,7 @@ namespace VelraRo
                 }
             };
 
-            var rebuiltRxLayout = new TableLayoutPanel
+            var prescriptionWorkspace = new TableLayoutPanel
             {
                 Name = "tlpPrescriptionWorkspace",
                 Dock = DockStyle.Fill,
@@ -389,16 +389,16 @@ namespace VelraRo
                 Margin = Padding.Empty,
                 Padding = Padding.Empty
             };
-            rebuiltRxLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            rebuiltRxLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42F));
-            rebuiltRxLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            rebuiltRxLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 135F));
+            prescriptionWorkspace.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+            prescriptionWorkspace.RowStyles.Add(new RowStyle(SizeType.Absolute, 42F));
+            prescriptionWorkspace.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+            prescriptionWorkspace.RowStyles.Add(new RowStyle(SizeType.Absolute, 135F));
             pnlRightRx.SuspendLayout();
             pnlRightRx.Controls.Clear();
-            rebuiltRxLayout.Controls.Add(toolbar, 0, 0);
-            rebuiltRxLayout.Controls.Add(dgvPrescription, 0, 1);
-            rebuiltRxLayout.Controls.Add(prescriptionFooter, 0, 2);
-            pnlRightRx.Controls.Add(rebuiltRxLayout);
+            prescriptionWorkspace.Controls.Add(toolbar, 0, 0);
+            prescriptionWorkspace.Controls.Add(dgvPrescription, 0, 1);
+            prescriptionWorkspace.Controls.Add(prescriptionFooter, 0, 2);
+            pnlRightRx.Controls.Add(prescriptionWorkspace);
             pnlRightRx.ResumeLayout(true);
 
             btnSaveVisit.Text = "Complete && Save Visit";

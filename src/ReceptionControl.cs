@@ -807,7 +807,7 @@ namespace VelraRo
             printName = name.ToUpperInvariant(); printAgeGender = ageGender;
             printMobile = mobile; printVisitType = visitType;
 
-            var (margin, marginRight, rightLeft, pw, paperName) = DbHelper.GetPrintMargins();
+            var (_, _, _, _, paperName) = DbHelper.GetPrintMargins();
             using var pd = new PrintDocument();
             foreach (PaperSize size in pd.PrinterSettings.PaperSizes)
             {
@@ -826,7 +826,7 @@ namespace VelraRo
             var g = e.Graphics!;
             using var nameFont = new Font("Segoe UI", 11, FontStyle.Bold);
             using var detailFont = new Font("Segoe UI", 10);
-            var (top, left, rightMargin, pw, paperName) = DbHelper.GetPrintMargins();
+            var (top, left, rightMargin, _, _) = DbHelper.GetPrintMargins();
             int x = left;
             int right = e.PageBounds.Width - rightMargin;
             int rightCol = right - 260;

@@ -285,8 +285,8 @@ public sealed class ReportsControl : UserControl
                         totalCollection += Convert.ToDecimal(row["Amount (INR)"]);
                     }
                 }
-                string tileCaption = cmbReportType.SelectedIndex == 2 ? "Pending Dues" : "Paid Collection in Range";
-                lblSummary.Text = $"Total Records: {report.Rows.Count}   |   {tileCaption}: ₹ {totalCollection:N2}";
+                string summaryCaption = cmbReportType.SelectedIndex == 2 ? "Pending Dues" : "Paid Collection in Range";
+                lblSummary.Text = $"Total Records: {report.Rows.Count}   |   {summaryCaption}: ₹ {totalCollection:N2}";
             }
             else
             {
@@ -373,8 +373,8 @@ public sealed class ReportsControl : UserControl
             int x = left;
             for (int c = 0; c < colCount; c++)
             {
-                RectangleF r2 = new(x, top, Math.Max(1, colWidths[c] - 4), 22);
-                g.DrawString(dgvReport.Columns[c].HeaderText, headerFont, Brushes.Black, r2, cellFmt);
+                RectangleF headerBounds = new(x, top, Math.Max(1, colWidths[c] - 4), 22);
+                g.DrawString(dgvReport.Columns[c].HeaderText, headerFont, Brushes.Black, headerBounds, cellFmt);
                 x += colWidths[c];
             }
             top += 24;
@@ -403,8 +403,8 @@ public sealed class ReportsControl : UserControl
                 for (int c = 0; c < colCount; c++)
                 {
                     string cell = row.Cells[c].Value?.ToString() ?? string.Empty;
-                    RectangleF r = new(x, top, Math.Max(1, colWidths[c] - 4), 21);
-                    g.DrawString(cell, cellFont, Brushes.Black, r, cellFmt);
+                    RectangleF cellBounds = new(x, top, Math.Max(1, colWidths[c] - 4), 21);
+                    g.DrawString(cell, cellFont, Brushes.Black, cellBounds, cellFmt);
                     x += colWidths[c];
                 }
                 top += 22;

@@ -43,41 +43,41 @@ public sealed class SettingsControl : UserControl
         Controls.Add(tabs);
 
         // Page 1: Print Calibration
-        var pnlMargins = new GroupBox
+        var grpPrintCalibration = new GroupBox
         {
             Name = "grpPrintCalibration", Text = "Prescription Print Calibration",
             BackColor = Color.White, Location = new Point(15, 15), Size = new Size(450, 390),
             Padding = new Padding(16), Anchor = AnchorStyles.Top | AnchorStyles.Left
         };
-        tabPrinting.Controls.Add(pnlMargins);
+        tabPrinting.Controls.Add(grpPrintCalibration);
 
-        AddMarginInput(pnlMargins, "Top margin (mm)", numTopMM, 45);
-        AddMarginInput(pnlMargins, "Left margin (mm)", numLeftMM, 86);
-        AddMarginInput(pnlMargins, "Right margin (mm)", numRightMM, 127);
-        AddMarginInput(pnlMargins, "Bottom margin (mm)", numBottomMM, 168);
+        AddMarginInput(grpPrintCalibration, "Top margin (mm)", numTopMM, 45);
+        AddMarginInput(grpPrintCalibration, "Left margin (mm)", numLeftMM, 86);
+        AddMarginInput(grpPrintCalibration, "Right margin (mm)", numRightMM, 127);
+        AddMarginInput(grpPrintCalibration, "Bottom margin (mm)", numBottomMM, 168);
 
-        pnlMargins.Controls.Add(new Label { AutoSize = true, Font = new Font("Segoe UI", 10F), Location = new Point(24, 214), Text = "Paper size" });
+        grpPrintCalibration.Controls.Add(new Label { AutoSize = true, Font = new Font("Segoe UI", 10F), Location = new Point(24, 214), Text = "Paper size" });
         cmbPaperSize.Name = "cmbPaperSize"; cmbPaperSize.DropDownStyle = ComboBoxStyle.DropDownList;
         cmbPaperSize.Items.AddRange(["A4", "A5"]);
         cmbPaperSize.Location = new Point(220, 210); cmbPaperSize.Size = new Size(180, 30);
         cmbPaperSize.SelectedIndex = 0;
-        pnlMargins.Controls.Add(cmbPaperSize);
+        grpPrintCalibration.Controls.Add(cmbPaperSize);
 
         btnSaveMargins.Name = "btnSaveMargins"; btnSaveMargins.Text = "Save Print Margins";
         btnSaveMargins.Location = new Point(24, 265); btnSaveMargins.Size = new Size(170, 38);
         btnSaveMargins.BackColor = Color.FromArgb(0, 128, 128); btnSaveMargins.ForeColor = Color.White;
         btnSaveMargins.FlatStyle = FlatStyle.Flat; btnSaveMargins.FlatAppearance.BorderSize = 0;
         btnSaveMargins.Click += btnSaveMargins_Click;
-        pnlMargins.Controls.Add(btnSaveMargins);
+        grpPrintCalibration.Controls.Add(btnSaveMargins);
 
         btnTestPrintRuler.Name = "btnTestPrintRuler"; btnTestPrintRuler.Text = "Test Print Ruler";
         btnTestPrintRuler.Location = new Point(210, 265); btnTestPrintRuler.Size = new Size(170, 38);
         btnTestPrintRuler.Click += btnTestPrintRuler_Click;
-        pnlMargins.Controls.Add(btnTestPrintRuler);
+        grpPrintCalibration.Controls.Add(btnTestPrintRuler);
 
         lblStatus.AutoSize = true; lblStatus.ForeColor = Color.FromArgb(71, 85, 105);
         lblStatus.Location = new Point(24, 315); lblStatus.MaximumSize = new Size(390, 0);
-        pnlMargins.Controls.Add(lblStatus);
+        grpPrintCalibration.Controls.Add(lblStatus);
 
         // Page 2: LAN Server Settings
         var pnlServerSettings = new Panel

@@ -33,8 +33,8 @@ namespace VelraRo
         public VitalsControl()
         {
             InitializeComponent();
-            var (fee, feeModel) = DbHelper.GetFeeSettings();
-            bool vitalsFeeAllowed = feeModel == "VitalsDesk" && (UserSession.Role.Equals("Nurse", StringComparison.OrdinalIgnoreCase) || UserSession.Role.Equals("Admin", StringComparison.OrdinalIgnoreCase));
+            var (fee, feeMode) = DbHelper.GetFeeSettings();
+            bool vitalsFeeAllowed = feeMode == "VitalsDesk" && (UserSession.Role.Equals("Nurse", StringComparison.OrdinalIgnoreCase) || UserSession.Role.Equals("Admin", StringComparison.OrdinalIgnoreCase));
             pnlVitalsFee.Visible = vitalsFeeAllowed;
             numVitalsFee.Value = Math.Min(Math.Max(fee, numVitalsFee.Minimum), numVitalsFee.Maximum);
             cmbVitalsPayMode.SelectedIndex = 0;
