@@ -127,15 +127,14 @@ public sealed class DashboardControl : UserControl
             WrapContents = false,
             AutoScroll = true
         };
-        var panel = quickActionRow;
 
-        AddQuickButton(panel, "+ Register New Patient (Front Desk)", Color.FromArgb(0, 128, 128), () => OpenPage(new ReceptionControl(), "Front Desk & Patient Queue"));
-        AddQuickButton(panel, "Open Vitals & Pre-Check", Color.FromArgb(51, 65, 85), () => OpenPage(new VitalsControl(), "Vitals & Pre-Checkup Desk"));
-        AddQuickButton(panel, "Open Doctor Consultation", Color.FromArgb(15, 23, 42), () => OpenPage(new ConsultationControl(), "Doctor Consultation Desk"));
+        AddQuickButton(quickActionRow, "+ Register New Patient (Front Desk)", Color.FromArgb(0, 128, 128), () => OpenPage(new ReceptionControl(), "Front Desk & Patient Queue"));
+        AddQuickButton(quickActionRow, "Open Vitals & Pre-Check", Color.FromArgb(51, 65, 85), () => OpenPage(new VitalsControl(), "Vitals & Pre-Checkup Desk"));
+        AddQuickButton(quickActionRow, "Open Doctor Consultation", Color.FromArgb(15, 23, 42), () => OpenPage(new ConsultationControl(), "Doctor Consultation Desk"));
         var (_, opdBillingFlow) = DbHelper.GetFeeSettings();
         if (opdBillingFlow == "BillingCounter" || UserSession.Role.Equals("Admin", StringComparison.OrdinalIgnoreCase))
         {
-            AddQuickButton(panel, "Open Billing & Receipts", Color.FromArgb(30, 64, 175), () => OpenPage(new BillingControl(), "Billing & Receipts"));
+            AddQuickButton(quickActionRow, "Open Billing & Receipts", Color.FromArgb(30, 64, 175), () => OpenPage(new BillingControl(), "Billing & Receipts"));
         }
 
         pnlActions.Controls.Add(quickActionRow);

@@ -240,7 +240,7 @@ END;";
 
         public static int MmToPrintUnits(int mm)
         {
-            return (int)Math.Round((double)mm / 25.4 * 100);
+            return (int)Math.Round(mm / 25.4 * 100);
         }
 
         public static (int top, int left, int right, int bottom, string paper) GetPrintMargins()

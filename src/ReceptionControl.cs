@@ -675,7 +675,7 @@ namespace VelraRo
                 command.Parameters["@fee"].Scale = 2;
                 command.Parameters.Add("@paymentStatus", SqlDbType.NVarChar, 20).Value = paid ? "Paid" : "Pending";
                 command.Parameters.Add("@paymentMode", SqlDbType.NVarChar, 20).Value = paid ? cmbRegPayMode.Text : "Cash";
-                command.Parameters.Add("@receiptNo", SqlDbType.NVarChar, 50).Value = paid ? receiptNo : (object)DBNull.Value;
+                command.Parameters.Add("@receiptNo", SqlDbType.NVarChar, 50).Value = paid ? receiptNo : DBNull.Value;
                 command.ExecuteNonQuery();
 
                 transaction.Commit();
