@@ -140,13 +140,13 @@ namespace VelraRo
             lblPastVisits.TextAlign = ContentAlignment.MiddleLeft;
             lblPastVisits.Font = new Font("Segoe UI", 10, FontStyle.Bold);
 
-            // 1. Today's Queue Listing
+            // Today's Queue Listing
             lstQueue.Name = "lstQueue";
             lstQueue.Dock = DockStyle.Top;
             lstQueue.Height = 320;
             lstQueue.SelectedIndexChanged += lstQueue_SelectedIndexChanged;
 
-            // 2. Specialty Switcher
+            // Specialty Switcher
             cmbSpecialtySwitch.Name = "cmbSpecialtySwitch";
             cmbSpecialtySwitch.Dock = DockStyle.Top;
             cmbSpecialtySwitch.DropDownStyle = ComboBoxStyle.DropDownList;

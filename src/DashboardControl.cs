@@ -35,7 +35,7 @@ public sealed class DashboardControl : UserControl
 
     private void BuildDashboardUI()
     {
-        // 1. Header Area
+        // Header Area
         var pnlHeader = new Panel { Dock = DockStyle.Top, Height = 45 };
         var lblDate = new Label
         {
@@ -80,7 +80,7 @@ public sealed class DashboardControl : UserControl
             }
         };
 
-        // 2. KPI Cards Row
+        // KPI Cards Row
         var pnlKpi = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
@@ -118,7 +118,7 @@ public sealed class DashboardControl : UserControl
         pnlHeader.PerformLayout();
         LayoutKpiCards();
 
-        // 3. Quick Navigation Buttons
+        // Quick Navigation Buttons
         var pnlActions = new Panel { Dock = DockStyle.Top, Height = 58, Padding = new Padding(0, 8, 0, 8) };
         var quickActionRow = new FlowLayoutPanel
         {
@@ -139,7 +139,7 @@ public sealed class DashboardControl : UserControl
 
         pnlActions.Controls.Add(quickActionRow);
 
-        // 4. Recent Tokens Queue Grid
+        // Recent Tokens Queue Grid
         var pnlRecent = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(15) };
         var lblRecentTitle = new Label
         {

@@ -98,18 +98,18 @@ namespace VelraRo
             dtpDOB.Enter += dtpDOB_Enter;
 
             KeyboardHelper.SetTabSequence(
-                txtMobile,          // 1  Step 1: Mobile
+                txtMobile,          // 1  Mobile
                 btnSearchMobile,    // 2  Search
                 lstFamily,          // 3  Family Members (existing patients for this mobile)
-                txtFullName,        // 4  Step 2: Name
-                cmbGender,          // 5  Step 3: Gender
-                dtpDOB,             // 6  Step 4: DOB
+                txtFullName,        // 4  Name
+                cmbGender,          // 5  Gender
+                dtpDOB,             // 6  DOB
                 numAgeYears,        // 7  Age (auto-filled from DOB)
-                cmbVisitType,       // 8  Step 5: Visit Type (New / FollowUp)
+                cmbVisitType,       // 8  Visit Type (New / FollowUp)
                 chkAutoPrintSlip,   // 9  Auto-print on Token (checkbox)
                 numRegFee,          // 10 Front-desk fee
                 cmbRegPayMode,      // 11 Payment Mode
-                btnGenerateToken,   // 12 Step 6: Register & Generate Token
+                btnGenerateToken,   // 12 Register & Generate Token
                 dgvQueue,           // 13 Today's Queue
                 btnPrintSlip        // 14 Print
             );
