@@ -114,7 +114,14 @@ public sealed class ActivationForm : Form
 
     private void LoadWorkstations()
     {
-        dgvWorkstations.DataSource = LicenseManager.GetRegisteredWorkstations();
+        try
+        {
+            dgvWorkstations.DataSource = LicenseManager.GetRegisteredWorkstations();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Could not list the registered workstations: " + ex.Message, "VelraRo", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private void btnImportLicense_Click(object? sender, EventArgs e)

@@ -244,8 +244,8 @@ public sealed class BillingControl : UserControl
                 return;
             }
             
-            LoadTodayBilling(selectedVisitId);
             PrintReceipt();
+            LoadTodayBilling(selectedVisitId);
         }
         catch (Exception ex)
         {
@@ -262,7 +262,7 @@ public sealed class BillingControl : UserControl
             return;
         }
         
-        selectedPaymentMode = cmbPaymentMode.Text;
+        selectedPaymentMode = dgvVisits.CurrentRow!.Cells["Mode"].Value?.ToString() ?? string.Empty;
         PrintReceipt();
     }
 

@@ -760,6 +760,12 @@ namespace VelraRo
             flpDynamicFields.SuspendLayout();
             try
             {
+                foreach (Control control in flpDynamicFields.Controls.Cast<Control>().ToArray())
+                {
+                    Font font = control.Font;
+                    control.Dispose();
+                    font.Dispose();
+                }
                 flpDynamicFields.Controls.Clear();
                 dynamicInputs.Clear();
 

@@ -290,7 +290,7 @@ END;";
             {
                 return DbHelper.ExecuteQuery("SELECT MachineId AS [Machine ID], PcName AS [Computer Name], FORMAT(LastSeenAt, 'dd-MM-yyyy hh:mm tt') AS [Last Active] FROM LicensedWorkstations ORDER BY LastSeenAt DESC");
             }
-            catch { return new DataTable(); }
+            catch (SqlException ex) when (ex.Number == 208) { return new DataTable(); } // no seat yet: the first activation creates the table
         }
 
         public static void DeactivateWorkstationSeat(string machineId)

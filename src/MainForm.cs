@@ -64,20 +64,22 @@ namespace VelraRo
             switch (keyData)
             {
                 case Keys.F1:
+                    HighlightNavButton("btnNavDashboard");
                     LoadPage(new DashboardControl(), "Live OPD Dashboard");
                     return true;
                 case Keys.F2:
-                    if (isAdmin || isReception || isDoctor) { LoadPage(new ReceptionControl(), "Front Desk & Patient Queue"); return true; }
+                    if (isAdmin || isReception || isDoctor) { HighlightNavButton("btnNavReception"); LoadPage(new ReceptionControl(), "Front Desk & Patient Queue"); return true; }
                     break;
                 case Keys.F3:
-                    if (isAdmin || isNurse || isReception || isDoctor) { LoadPage(new VitalsControl(), "Vitals & Pre-Checkup Desk"); return true; }
+                    if (isAdmin || isNurse || isReception || isDoctor) { HighlightNavButton("btnNavVitals"); LoadPage(new VitalsControl(), "Vitals & Pre-Checkup Desk"); return true; }
                     break;
                 case Keys.F4:
-                    if (isAdmin || isDoctor) { LoadPage(new ConsultationControl(), "Doctor Consultation Desk"); return true; }
+                    if (isAdmin || isDoctor) { HighlightNavButton("btnNavConsult"); LoadPage(new ConsultationControl(), "Doctor Consultation Desk"); return true; }
                     break;
                 case Keys.F5:
                     if (isAdmin || (isBilling && DbHelper.GetFeeSettings().FeeMode == "BillingCounter"))
                     {
+                        HighlightNavButton("btnNavBilling");
                         LoadPage(new BillingControl(), "Billing & Receipts"); return true;
                     }
                     break;
@@ -402,6 +404,15 @@ namespace VelraRo
             finally
             {
                 pnlContent.ResumeLayout(true);
+            }
+        }
+
+        private void HighlightNavButton(string name)
+        {
+            var button = navigationButtons.FirstOrDefault(candidate => candidate.Name == name);
+            if (button != null)
+            {
+                HighlightNavButton(button);
             }
         }
 

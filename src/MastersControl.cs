@@ -520,6 +520,7 @@ namespace VelraRo
             int y = 5; panel.Controls.Add(new Label { Text = "Specialty Filter:", Location = new System.Drawing.Point(0, y), AutoSize = true, Font = new Font("Segoe UI", 9F, FontStyle.Bold) });
             y += 20; cmbMedSpecialty = new ComboBox { Location = new System.Drawing.Point(0, y), Width = 310, DropDownStyle = ComboBoxStyle.DropDownList };
             cmbMedSpecialty.Items.Add("All"); cmbMedSpecialty.Items.AddRange(DbHelper.GetAllSpecialties()); cmbMedSpecialty.SelectedIndex = 0; panel.Controls.Add(cmbMedSpecialty);
+            cmbMedSpecialty.SelectedIndexChanged += (_, _) => LoadMedicinesGrid();
             y += 35;
 
             txtMedName = AddStackedInput(panel, "Medicine Name (e.g., Tab. Dolo 650):", ref y);
@@ -549,8 +550,8 @@ namespace VelraRo
         {
             try {
                 const string sql = @"SELECT TemplateID, SpecialtyType AS [Specialty], MedicineName AS [Medicine], Dosage, Timing, Duration, Instructions
-                      FROM MedicineTemplates ORDER BY MedicineName";
-                dgvMedicines.DataSource = DbHelper.ExecuteQuery(sql);
+                      FROM MedicineTemplates WHERE @specialty = 'All' OR SpecialtyType IN ('All', @specialty) ORDER BY MedicineName";
+                dgvMedicines.DataSource = DbHelper.ExecuteQuery(sql, new SqlParameter("@specialty", System.Data.SqlDbType.NVarChar, 100) { Value = cmbMedSpecialty.Text });
                 if (dgvMedicines.Columns.Contains("TemplateID")) dgvMedicines.Columns["TemplateID"]!.Visible = false;
             } catch (Exception ex) { ShowOperationError("Could not load medicine templates", ex); }
         }

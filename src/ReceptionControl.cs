@@ -530,6 +530,7 @@ namespace VelraRo
                     // member or clicks an existing one to load their details.
                     lstFamily.ClearSelected();
                     selectedPatientId = 0;
+                    ClearPatientDetails();
 
                     MessageBox.Show(
                         $"{table.Rows.Count} patient(s) found. Select a family member or enter a new patient.",

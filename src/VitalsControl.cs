@@ -316,6 +316,7 @@ namespace VelraRo
                 lstWaitingQueue.DisplayMember = "Display";
                 lstWaitingQueue.ValueMember = "QueueID";
                 lstWaitingQueue.DataSource = table;
+                if (selectedQueueId != 0) lstWaitingQueue.SelectedIndex = table.Rows.Cast<DataRow>().ToList().FindIndex(row => Convert.ToInt32(row["QueueID"]) == selectedQueueId);
                 lblStatus.Text = $"Waiting patients: {table.Rows.Count}";
             }
             catch (Exception ex)
@@ -330,7 +331,7 @@ namespace VelraRo
 
         private void lstWaitingQueue_SelectedIndexChanged(object? sender, EventArgs e)
         {
-            if (lstWaitingQueue.SelectedItem is not DataRowView row)
+            if ((isLoadingQueue && selectedQueueId != 0) || lstWaitingQueue.SelectedItem is not DataRowView row)
             {
                 return;
             }

@@ -25,6 +25,17 @@ public sealed class BillingTests : ClinicTest
         Assert.Equal("Today's Collection: ₹ 300.00", Find<Label>(billing, "lblTodaySummary").Text);
 
         Assert.Equal("This visit is already paid. Use Reprint Receipt if needed.", Dialogs.During(() => Find<Button>(billing, "btnCollectAndPrint").PerformClick()).Single());
+        Find<ComboBox>(billing, "cmbPaymentMode").SelectedItem = "UPI";
         Assert.Equal("Preview: 1 page(s)", Dialogs.During(() => Find<Button>(billing, "btnReprintReceipt").PerformClick()).Single());
+        Assert.Equal("Card", Field<string>(billing, "selectedPaymentMode")); // as recorded
+
+        // Paid after midnight: the visit has left today's list, and its receipt still names its patient.
+        RegisterPatient("Ravi Nair", "9777777778");
+        CompleteConsultation("Sprain");
+        var next = Show(new BillingControl());
+        DbHelper.ExecuteNonQuery("UPDATE Visits SET VisitDate = @d WHERE Diagnosis = 'Sprain'", new SqlParameter("@d", SqlDbType.DateTime) { Value = DateTime.Today.AddDays(-1) });
+        string? printedFor = null;
+        Dialogs.During(() => Find<Button>(next, "btnCollectAndPrint").PerformClick(), onPreview: () => printedFor = Field<string>(next, "selectedPatientName"));
+        Assert.Equal("Ravi Nair", printedFor);
     }
 }

@@ -126,9 +126,10 @@ public static class Dialogs
 {
     /// <summary>
     /// Runs the action while a timer on the UI thread answers each new dialog with the given button (print
-    /// previews are closed) and records its text: a message box's message, or "Preview: N page(s)".
+    /// previews are closed, after onPreview has looked at the page) and records its text: a message box's
+    /// message, or "Preview: N page(s)".
     /// </summary>
-    public static List<string> During(Action action, string answer = "OK")
+    public static List<string> During(Action action, string answer = "OK", Action? onPreview = null)
     {
         var seen = new List<string>();
         var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
@@ -141,6 +142,7 @@ public static class Dialogs
                 if (form is PrintPreviewDialog preview)
                 {
                     seen.Add($"Preview: {CountPages(preview.Document)} page(s)");
+                    onPreview?.Invoke();
                     form.Close();
                     continue;
                 }

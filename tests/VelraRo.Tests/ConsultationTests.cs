@@ -22,7 +22,9 @@ public sealed class ConsultationTests : ClinicTest
         Assert.Equal(new[] { "Tab. Dolo 650" }, templates.Items.Cast<DataRowView>().Select(r => r["MedicineName"]));
 
         var specialty = Find<ComboBox>(consultation, "cmbSpecialtySwitch");
+        var pulse = Find<TextBox>(consultation, "field_pulse");
         specialty.SelectedItem = "Dermatology";
+        Assert.True(pulse.IsDisposed);
         Assert.Single(consultation.Controls.Find("field_lesion", true));
         Assert.Empty(consultation.Controls.Find("field_pulse", true));
         Assert.Equal(new[] { "Cream Fusidic", "Tab. Dolo 650" }, templates.Items.Cast<DataRowView>().Select(r => r["MedicineName"]));

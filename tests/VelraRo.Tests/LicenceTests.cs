@@ -18,6 +18,9 @@ public sealed class LicenceTests : ClinicTest
         using var fromSettings = new ActivationForm(status, allowTrial: false);
         Assert.Empty(fromSettings.Controls.Find("btnContinueTrial", true));
         Assert.Equal("Close", Find<Button>(fromSettings, "btnClose").Text);
+
+        DbHelper.ExecuteNonQuery("CREATE TABLE LicensedWorkstations (MachineId NVARCHAR(50))"); // a seat list the query can't read
+        Assert.StartsWith("Could not list the registered workstations: ", Dialogs.During(() => new ActivationForm(status, allowTrial: false).Dispose()).Single());
     }
 
     [Fact]

@@ -29,6 +29,8 @@ public sealed class MainWindowTests : ClinicTest
         Assert.True(PressKey(main, Keys.F4));
         Assert.Equal("Doctor Consultation Desk", PageTitle(main));
         Assert.IsType<ConsultationControl>(Find<Control>(main, "pnlContent").Controls[0]);
+        Assert.Equal((Color.FromArgb(0, 128, 128), Color.FromArgb(15, 23, 42)),
+            (Find<Button>(main, "btnNavConsult").BackColor, Find<Button>(main, "btnNavDashboard").BackColor));
 
         SignIn("Nurse");
         using var nurseWindow = new MainForm();

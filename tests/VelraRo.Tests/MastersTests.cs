@@ -83,5 +83,13 @@ public sealed class MastersTests : ClinicTest
         medicines.CurrentCell = medicines.Rows[0].Cells["Medicine"];
         Dialogs.During(() => ButtonWithText(medicines.Parent!, "Delete Selected").PerformClick(), "Yes");
         Assert.Empty(Query("SELECT TemplateID FROM MedicineTemplates").Rows);
+
+        var filter = Field<ComboBox>(masters, "cmbMedSpecialty");
+        filter.SelectedItem = "Dermatology";
+        Field<TextBox>(masters, "txtMedName").Text = "Cream Fusidic";
+        ButtonWithText(masters, "Save Medicine").PerformClick();
+        Assert.Equal(1, medicines.Rows.Count);
+        Assert.Empty(Dialogs.During(() => filter.SelectedItem = "Pediatrics"));
+        Assert.Equal(0, medicines.Rows.Count);
     }
 }

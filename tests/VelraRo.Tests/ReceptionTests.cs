@@ -18,6 +18,7 @@ public sealed class ReceptionTests : ClinicTest
             Dialogs.During(() => Find<Button>(reception, "btnSearchMobile").PerformClick()).Single());
         var family = Find<ListBox>(reception, "lstFamily");
         Assert.Equal(2, family.Items.Count);
+        Assert.Equal(("", "New"), (Find<TextBox>(reception, "txtFullName").Text, Find<ComboBox>(reception, "cmbVisitType").Text)); // no one picked yet
         family.SelectedIndex = 1; // Meena (ordered by name)
         Assert.Equal(("Meena Shah", "FollowUp"), (Find<TextBox>(reception, "txtFullName").Text, Find<ComboBox>(reception, "cmbVisitType").Text));
         Assert.Equal("Token #3 generated for Meena Shah!", Dialogs.During(() => Find<Button>(reception, "btnGenerateToken").PerformClick()).Single());

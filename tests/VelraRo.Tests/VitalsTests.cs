@@ -19,6 +19,7 @@ public sealed class VitalsTests : ClinicTest
         Find<TextBox>(vitals, "txtChiefComplaints").Text = "Fever since 2 days";
         status.SelectedItem = "High";
         Find<TextBox>(vitals, "field_pulse").Text = " 96 ";
+        Find<Button>(vitals, "btnRefresh").PerformClick(); // typed vitals stay
         Assert.Equal("Pre-checkup saved and sent to the doctor.", Dialogs.During(() => Find<Button>(vitals, "btnSaveVitals").PerformClick()).Single());
 
         DataRow token = Query("SELECT Status, ChiefComplaints, VitalsJson, PaymentStatus FROM DailyQueue").Rows[0];
